@@ -1,0 +1,1150 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.CompilerServices;
+using b;
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct _GUID
+{
+    public uint Data1;
+    public ushort Data2;
+    public ushort Data3;
+    public fixed byte Data4[8];
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct _iobuf
+{
+    public sbyte* _ptr;
+    public int _cnt;
+    public sbyte* _base;
+    public int _flag;
+    public int _file;
+    public int _charbuf;
+    public int _bufsiz;
+    public sbyte* _tmpfname;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct _EXCEPTION_RECORD
+{
+    public int ExceptionCode;
+    public int ExceptionFlags;
+    public _EXCEPTION_RECORD* ExceptionRecord;
+    public void* ExceptionAddress;
+    public int NumberParameters;
+    public fixed int ExceptionInformation[15];
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct _EXCEPTION_POINTERS
+{
+    public _EXCEPTION_RECORD* ExceptionRecord;
+    public _CONTEXT* ContextRecord;
+}
+
+
+
+internal unsafe partial class Module1
+{
+    [DllImport("KERNEL32.dll")]
+    [SecurityCritical]
+    [SuppressUnmanagedCodeSecurity]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    public static extern void* DecodePointer(void* Ptr);
+
+    [DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SecurityCritical]
+    [SuppressUnmanagedCodeSecurity]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    public static extern void* _encoded_null();
+
+    [DllImport("KERNEL32.dll")]
+    [SecurityCritical]
+    [SuppressUnmanagedCodeSecurity]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    public static extern void* EncodePointer(void* Ptr);
+
+    [FixedAddressValueType]
+    internal static int uninitializeStarted;
+
+    [FixedAddressValueType]
+    internal static Progress.State vtablesProgress;
+
+    [FixedAddressValueType]
+    internal static bool defaultDomainFlag;
+
+    [FixedAddressValueType]
+    internal static Progress.State nativeProgress;
+
+    [FixedAddressValueType]
+    internal static int isInitialized;
+
+    [FixedAddressValueType]
+    internal static Progress.State perProcessProgress;
+
+    [FixedAddressValueType]
+    internal static Progress.State perAppDomainProgress;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [FixedAddressValueType]
+    internal static delegate*<void>* __onexitbegin_app_domain;
+
+    [FixedAddressValueType]
+    internal static delegate*<void>* __onexitend_app_domain;
+
+    [FixedAddressValueType]
+    internal static void* domainHandleCookie;
+
+    [FixedAddressValueType]
+    internal static int domainRefCount;
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int fclose(_iobuf* p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern _iobuf* fopen(sbyte* p0, sbyte* p1);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern _iobuf* __iob_func();
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern uint wcstombs(sbyte* p0, char* p1, uint p2);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __CxxQueryExceptionSize();
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __CxxDetectRethrow(void* p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void delete(void* p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void* @new(uint p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int atoi(sbyte* p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern sbyte* fgets(sbyte* p0, int p1, _iobuf* p2);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int feof(_iobuf* p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern uint fwrite(void* p0, uint p1, uint p2, _iobuf* p3);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int fputc(int p0, _iobuf* p1);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int fgetc(_iobuf* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void* _getFiberPtrId();
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void _amsg_exit(int p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void __security_init_cookie();
+
+    [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void Sleep(uint p0);
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void _cexit();
+
+    [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+}
+
+
+internal unsafe partial class Module1
+{
+    /// <summary>
+    /// CRC-16 with polynomial 0x1021, processed MSB first, with no reflection and no final XOR. The
+    /// caller supplies the starting value, so one CRC can be carried across several calls. A count
+    /// of zero returns crc unchanged. Example: the single byte 0x01 with crc 0 gives 0x1021.
+    /// </summary>
+    internal static ushort Crc16(void* data, int count, ushort crc)
+    {
+        sbyte* current = (sbyte*)data;
+        if (count != 0)
+        {
+            do
+            {
+                ushort value;
+                int bit;
+                count--;
+                bit = 8;
+                // The byte is sign-extended, but the shift by 8 and the cast back to 16 bits keep
+                // only its low 8 bits in the top byte.
+                value = (ushort)(((ushort)(*current) << 8) ^ crc);
+                do
+                {
+                    bit--;
+                    uint shifted = value;
+                    if ((ushort)(shifted & 32768) != 0)
+                    {
+                        value = (ushort)((shifted << 1) ^ 4129u);
+                    }
+                    else
+                    {
+                        value = (ushort)((uint)value << 1);
+                    }
+                }
+                while (bit != 0);
+                crc = value;
+                current = (sbyte*)((nint)current + 1);
+            }
+            while (count != 0);
+        }
+        return crc;
+    }
+
+    /// <summary>
+    /// CRC-32 with polynomial 0x04C11DB7, processed MSB first, starting from 0, with no reflection
+    /// and no final XOR. It cannot be resumed across calls. An empty input returns 0. Example: the
+    /// single byte 0x01 gives 0x04C11DB7.
+    /// </summary>
+    internal static uint Crc32(void* data, int count)
+    {
+        sbyte* current = (sbyte*)data;
+        uint value;
+        int bit;
+        uint crc;
+        crc = 0u;
+        if (count != 0)
+        {
+            do
+            {
+                count--;
+                bit = 8;
+                // Shifting the sign-extended byte left by 24 leaves only its low 8 bits, in the
+                // top byte.
+                value = (uint)(*current << 24) ^ crc;
+                do
+                {
+                    bit--;
+                    if ((value & 2147483648u) != 0u)
+                    {
+                        value = (value << 1) ^ 79764919u;
+                    }
+                    else
+                    {
+                        value *= 2u;
+                    }
+                }
+                while (bit != 0);
+                crc = value;
+                current = (sbyte*)((nint)current + 1);
+            }
+            while (count != 0);
+        }
+        return crc;
+    }
+
+    /// <summary>
+    /// Pointers are stored in 4-byte fields here and throughout this file, so these layouts hold
+    /// only in a 32-bit process.
+    /// </summary>
+    internal static StreamCoder.r_block* RBlockInit(StreamCoder.r_block* block)
+    {
+        *(int*)((nint)block + 12) = 0;
+        *(int*)block = 0;
+        *(int*)((nint)block + 4) = 0;
+        return block;
+    }
+
+    /// <summary>
+    /// Frees the buffer at offset 12, which the block owns. The pointer is not zeroed.
+    /// </summary>
+    internal static void RBlockRelease(StreamCoder.r_block* block)
+    {
+        uint buffer = (uint)(*(int*)((nint)block + 12));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+    }
+
+    internal static StreamCoder.b_block* BBlockInit(StreamCoder.b_block* block)
+    {
+        *(int*)((nint)block + 4) = 0;
+        *(int*)((nint)block + 8) = 0;
+        *(int*)block = 0;
+        *(int*)((nint)block + 20) = 0;
+        *(int*)((nint)block + 24) = 0;
+        *(int*)((nint)block + 28) = 0;
+        *(int*)((nint)block + 32) = 0;
+        return block;
+    }
+
+    /// <summary>
+    /// The four buffers at offsets 20..32 are owned by the block and freed independently. The
+    /// pointers are left as they are.
+    /// </summary>
+    internal static void BBlockRelease(StreamCoder.b_block* block)
+    {
+        uint buffer = (uint)(*(int*)((nint)block + 20));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)block + 24));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)block + 28));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)block + 32));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+    }
+
+    /// <summary>
+    /// Frees the node's data and, recursively, every node chained through offset 20. Recursion
+    /// depth equals the chain length. Bit 1 of flags also frees this node. The returned pointer is
+    /// no longer valid when that bit is set.
+    /// </summary>
+    internal static void* KnotenDelete(StreamCoder.wh_knoten* node, uint flags)
+    {
+        uint data = (uint)(*(int*)((nint)node + 40));
+        if (data != 0u)
+        {
+            Module1.delete((void*)data);
+        }
+        uint next = (uint)(*(int*)((nint)node + 20));
+        if (next != 0u)
+        {
+            Module1.KnotenDelete((StreamCoder.wh_knoten*)next, 1u);
+        }
+        if ((flags & 1u) != 0u)
+        {
+            Module1.delete(node);
+        }
+        return node;
+    }
+
+    internal static StreamCoder.wh_2D_coder* Coder2DInit(StreamCoder.wh_2D_coder* coder)
+    {
+        *(int*)((nint)coder + 56) = 0;
+        *(int*)((nint)coder + 40) = 0;
+        *(int*)((nint)coder + 36) = 0;
+        *(int*)((nint)coder + 24) = 0;
+        *(int*)((nint)coder + 12) = 0;
+        *(int*)((nint)coder + 8) = 0;
+        *(int*)((nint)coder + 4) = 0;
+        *(int*)coder = 0;
+        *(int*)((nint)coder + 28) = 0;
+        *(int*)((nint)coder + 32) = 0;
+        *(int*)((nint)coder + 60) = 0;
+        *(int*)((nint)coder + 64) = 0;
+        *(int*)((nint)coder + 68) = 0;
+        *(int*)((nint)coder + 76) = 0;
+        *(int*)((nint)coder + 72) = 0;
+        *(int*)((nint)coder + 84) = 0;
+        *(int*)((nint)coder + 88) = 0;
+        *(int*)((nint)coder + 92) = 0;
+        *(int*)((nint)coder + 80) = 0;
+        return coder;
+    }
+
+    internal static void Coder2DDestroy(StreamCoder.wh_2D_coder* coder)
+    {
+        Module1.Coder2DClear(coder);
+    }
+
+    /// <summary>
+    /// Frees every owned buffer and the node tree, then zeroes the pointers and counters. A second
+    /// Clear, or Destroy after Clear, therefore finds null pointers and frees nothing twice. Offset
+    /// 80 is only read here, and offset 48 is reset here although Init leaves it alone.
+    /// </summary>
+    internal static void Coder2DClear(StreamCoder.wh_2D_coder* coder)
+    {
+        uint buffer = (uint)(*(int*)((nint)coder + 60));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 64));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 68));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 76));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 72));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 88));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 92));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)coder + 84));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        *(int*)((nint)coder + 60) = 0;
+        *(int*)((nint)coder + 64) = 0;
+        *(int*)((nint)coder + 68) = 0;
+        *(int*)((nint)coder + 76) = 0;
+        *(int*)((nint)coder + 72) = 0;
+        // Inlines KnotenDelete for the root: the root's data and its chain are freed first, then
+        // the root itself.
+        uint rootAddress = (uint)(*(int*)((nint)coder + 56));
+        if (rootAddress != 0u)
+        {
+            StreamCoder.wh_knoten* root = (StreamCoder.wh_knoten*)rootAddress;
+            uint rootData = (uint)(*(int*)((nint)root + 40));
+            if (rootData != 0u)
+            {
+                Module1.delete((void*)rootData);
+            }
+            uint rootNext = (uint)(*(int*)((nint)root + 20));
+            if (rootNext != 0u)
+            {
+                Module1.KnotenDelete((StreamCoder.wh_knoten*)rootNext, 1u);
+            }
+            Module1.delete(root);
+            *(int*)((nint)coder + 56) = 0;
+        }
+        if (*(int*)((nint)coder + 80) != 0)
+        {
+            Module1.jj(coder);
+        }
+        *(int*)((nint)coder + 48) = 0;
+        *(int*)((nint)coder + 28) = 0;
+        *(int*)((nint)coder + 36) = 0;
+        *(int*)((nint)coder + 24) = 0;
+        *(int*)((nint)coder + 12) = 0;
+        *(int*)((nint)coder + 8) = 0;
+        *(int*)((nint)coder + 4) = 0;
+        *(int*)coder = 0;
+        *(int*)((nint)coder + 92) = 0;
+        *(int*)((nint)coder + 88) = 0;
+        *(int*)((nint)coder + 84) = 0;
+    }
+
+    /// <summary>
+    /// Maps a coefficient index to its sample position in a multi-level layout. The first n /
+    /// 2^level indices are the coarsest samples at multiples of 2^level. The next band has the same
+    /// size at odd multiples of half that step. Each later band doubles in size and halves its
+    /// step. Example with n = 16 (offset 12) and level = 2 (offset 20): indices 0..3 give 0, 4, 8,
+    /// 12; indices 4..7 give 2, 6, 10, 14; indices 8..15 give 1, 3, ..., 15.
+    /// </summary>
+    internal static int Coder2DPosition(StreamCoder.wh_2D_coder* coder, int index)
+    {
+        int levelSize, step;
+        int scale = 1 << *(int*)((nint)coder + 20);
+        step = scale;
+        levelSize = *(int*)((nint)coder + 12) / scale;
+        if (index < levelSize)
+        {
+            return step * index;
+        }
+        index -= levelSize;
+        // The second band reuses levelSize without doubling it, so it matches the coarsest band's
+        // size.
+        step >>= 1;
+        if (index >= levelSize)
+        {
+            do
+            {
+                index -= levelSize;
+                step >>= 1;
+                levelSize *= 2;
+            }
+            while (index >= levelSize);
+        }
+        return ((index * 2) + 1) * step;
+    }
+
+    internal static StreamCoder.wh_blockhandler* BlockHandlerInit(StreamCoder.wh_blockhandler* handler)
+    {
+        *(int*)handler = 0;
+        return handler;
+    }
+
+    internal static void BlockHandlerDestroy(StreamCoder.wh_blockhandler* handler)
+    {
+    }
+
+    /// <summary>
+    /// Only stores the pointer. The handler does not own the ctrl, and BlockHandlerDestroy never
+    /// frees it. Always returns 0.
+    /// </summary>
+    internal static int BlockHandlerSetCtrl(StreamCoder.wh_blockhandler* handler, StreamCoder.wh_ctrl* ctrl)
+    {
+        *(int*)handler = (int)ctrl;
+        return 0;
+    }
+
+    /// <summary>
+    /// Defaults: 250 at offset 1580, float weights 1, 0, 0, an upper bound of +infinity at 1596,
+    /// and 1 at 1600. The buffer pointers at 1548 and 1604 start null, so CtrlRelease can skip
+    /// them.
+    /// </summary>
+    internal static StreamCoder.wh_ctrl* CtrlInit(StreamCoder.wh_ctrl* ctrl)
+    {
+        *(int*)((nint)ctrl + 1552) = 0;
+        *(int*)((nint)ctrl + 1556) = 0;
+        *(int*)((nint)ctrl + 1560) = 0;
+        *(int*)((nint)ctrl + 1564) = 0;
+        *(int*)((nint)ctrl + 1604) = 0;
+        *(int*)((nint)ctrl + 1568) = 0;
+        *(int*)((nint)ctrl + 1572) = 0;
+        *(int*)((nint)ctrl + 1580) = 250;
+        // Clears six rows of 257 bytes that start at offsets 0, 257, 514, 771, 1028 and 1285. The
+        // cursor runs from 511 down to 257, so each row gets its first 255 bytes cleared and its
+        // last two bytes are left untouched.
+        StreamCoder.wh_ctrl* cursor = (StreamCoder.wh_ctrl*)((nint)ctrl + 512);
+        uint remaining = 255u;
+        do
+        {
+            cursor = (StreamCoder.wh_ctrl*)((nint)cursor - 1);
+            *(sbyte*)((nint)cursor - 257) = 0;
+            *(sbyte*)cursor = 0;
+            *(sbyte*)((nint)cursor + 257) = 0;
+            *(sbyte*)((nint)cursor + 514) = 0;
+            *(sbyte*)((nint)cursor + 771) = 0;
+            *(sbyte*)((nint)cursor + 1028) = 0;
+            remaining--;
+        }
+        while (remaining > 0u);
+        *(int*)((nint)ctrl + 1548) = 0;
+        *(int*)((nint)ctrl + 1544) = 0;
+        *(float*)((nint)ctrl + 1584) = 1.0f;
+        *(float*)((nint)ctrl + 1588) = 0.0f;
+        *(float*)((nint)ctrl + 1592) = 0.0f;
+        *(float*)((nint)ctrl + 1596) = float.PositiveInfinity;
+        *(int*)((nint)ctrl + 1600) = 1;
+        return ctrl;
+    }
+
+    /// <summary>
+    /// Frees the two owned buffers without zeroing their pointers.
+    /// </summary>
+    internal static void CtrlRelease(StreamCoder.wh_ctrl* ctrl)
+    {
+        uint buffer = (uint)(*(int*)((nint)ctrl + 1604));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        buffer = (uint)(*(int*)((nint)ctrl + 1548));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+    }
+
+    internal static StreamCoder.wh_streamcoder* StreamCoderInit(StreamCoder.wh_streamcoder* coder)
+    {
+        *(int*)((nint)coder + 28) = 0;
+        *(int*)((nint)coder + 20) = 0;
+        *(int*)((nint)coder + 16) = 0;
+        *(int*)((nint)coder + 24) = 0;
+        *(sbyte*)((nint)coder + 36) = 0;
+        *(int*)((nint)coder + 4) = 0;
+        *(int*)((nint)coder + 8) = 0;
+        *(int*)((nint)coder + 40) = 0;
+        return coder;
+    }
+
+    /// <summary>
+    /// Clear runs first, then the file, handler and 2D coder are released. These three pointers are
+    /// not zeroed afterwards.
+    /// </summary>
+    internal static void StreamCoderDestroy(StreamCoder.wh_streamcoder* coder)
+    {
+        Module1.StreamCoderClear(coder);
+        uint file = (uint)(*(int*)((nint)coder + 40));
+        if (file != 0u)
+        {
+            Module1.fclose((_iobuf*)file);
+        }
+        uint handlerAddress = (uint)(*(int*)((nint)coder + 8));
+        if (handlerAddress != 0u)
+        {
+            StreamCoder.wh_blockhandler* handler = (StreamCoder.wh_blockhandler*)handlerAddress;
+            Module1.BlockHandlerDestroy(handler);
+            Module1.delete(handler);
+        }
+        uint coder2DAddress = (uint)(*(int*)((nint)coder + 4));
+        if (coder2DAddress != 0u)
+        {
+            StreamCoder.wh_2D_coder* coder2D = (StreamCoder.wh_2D_coder*)coder2DAddress;
+            Module1.Coder2DDestroy(coder2D);
+            Module1.delete(coder2D);
+        }
+    }
+
+    /// <summary>
+    /// Releases the two r_blocks, the b_block and the buffer at 28, then resets their pointers and
+    /// the byte at 36. The 2D coder (4), the block handler (8) and the file (40) survive a Clear.
+    /// </summary>
+    internal static void StreamCoderClear(StreamCoder.wh_streamcoder* coder)
+    {
+        uint buffer = (uint)(*(int*)((nint)coder + 28));
+        if (buffer != 0u)
+        {
+            Module1.delete((void*)buffer);
+        }
+        uint secondBlockAddress = (uint)(*(int*)((nint)coder + 20));
+        if (secondBlockAddress != 0u)
+        {
+            StreamCoder.r_block* secondBlock = (StreamCoder.r_block*)secondBlockAddress;
+            Module1.RBlockRelease(secondBlock);
+            Module1.delete(secondBlock);
+        }
+        uint firstBlockAddress = (uint)(*(int*)((nint)coder + 16));
+        if (firstBlockAddress != 0u)
+        {
+            StreamCoder.r_block* firstBlock = (StreamCoder.r_block*)firstBlockAddress;
+            Module1.RBlockRelease(firstBlock);
+            Module1.delete(firstBlock);
+        }
+        uint bBlockAddress = (uint)(*(int*)((nint)coder + 24));
+        if (bBlockAddress != 0u)
+        {
+            StreamCoder.b_block* bBlock = (StreamCoder.b_block*)bBlockAddress;
+            Module1.BBlockRelease(bBlock);
+            Module1.delete(bBlock);
+        }
+        *(int*)((nint)coder + 24) = 0;
+        *(int*)((nint)coder + 16) = 0;
+        *(int*)((nint)coder + 20) = 0;
+        *(int*)((nint)coder + 28) = 0;
+        *(sbyte*)((nint)coder + 36) = 0;
+    }
+
+    /// <summary>
+    /// Zeroing the pointer after closing keeps StreamCoderDestroy from closing the same file again.
+    /// Always returns 0.
+    /// </summary>
+    internal static int StreamCoderCloseFile(StreamCoder.wh_streamcoder* coder)
+    {
+        uint file = (uint)(*(int*)((nint)coder + 40));
+        if (file != 0u)
+        {
+            Module1.fclose((_iobuf*)file);
+            *(int*)((nint)coder + 40) = 0;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Returns the first r_block (offset 16). It stays owned by the coder and is freed by
+    /// StreamCoderClear.
+    /// </summary>
+    internal static StreamCoder.r_block* StreamCoderGetRBlock(StreamCoder.wh_streamcoder* coder)
+    {
+        return (StreamCoder.r_block*)(*(int*)((nint)coder + 16));
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsSafeForManagedCode()
+    {
+        if (__native_dllmain_reason == UInt32.MaxValue)
+        {
+            return true;
+        }
+        if (__native_vcclrit_reason != UInt32.MaxValue)
+        {
+            return true;
+        }
+        return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
+    }
+
+    internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
+    {
+        throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+    }
+
+    internal static void ThrowModuleLoadException(string errorMessage)
+    {
+        throw new ModuleLoadException(errorMessage);
+    }
+
+    internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
+    {
+        throw new ModuleLoadException(errorMessage, innerException);
+    }
+
+    internal static void RegisterModuleUninitializer(EventHandler handler)
+    {
+        ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+    }
+
+    /// <summary>
+    /// Reads the fields at the _GUID offsets: 4-byte Data1, 2-byte Data2 and Data3, then the 8
+    /// bytes of Data4 in order.
+    /// </summary>
+    [SecuritySafeCritical]
+    internal static Guid ToGuid(_GUID* guid)
+    {
+        var result = new Guid((uint)*(int*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
+        return result;
+    }
+
+    [SecuritySafeCritical]
+    internal static int KeepAliveCallback(void* cookie)
+    {
+        // Always returns 0.
+        GC.KeepAlive(Int32.MaxValue);
+        return 0;
+    }
+
+    [SecuritySafeCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsInitialization()
+    {
+        return ((ll() && !ia) || (lm() && !ic && __native_startup_state == 0));
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool GetInitializedFlag()
+    {
+        return ib;
+    }
+
+    internal static void ResetInitialized()
+    {
+        isInitialized = 0;
+    }
+
+    internal static void ResetUninitializeStarted()
+    {
+        uninitializeStarted = 0;
+    }
+
+    internal static void ResetDefaultDomainFlag()
+    {
+        defaultDomainFlag = false;
+    }
+
+    internal static void ResetPerProcessProgress()
+    {
+        perProcessProgress = Progress.State.DoNotUse;
+    }
+
+    internal static void ResetNativeProgress()
+    {
+        nativeProgress = Progress.State.DoNotUse;
+    }
+
+    internal static void ResetPerAppDomainProgress()
+    {
+        perAppDomainProgress = Progress.State.DoNotUse;
+    }
+
+    internal static void ResetVtablesProgress()
+    {
+        vtablesProgress = Progress.State.DoNotUse;
+    }
+
+    [SecurityCritical]
+    internal static void InitializeDefaultAppDomain(LanguageSupport* support)
+    {
+        GcRootSet((bk*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        lp();
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void InitializeUninitializer(LanguageSupport* support)
+    {
+        GcRootSet((bk*)support, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(DomainUnload);
+    }
+
+    [SecurityCritical]
+    internal static void RunAppExitCallback()
+    {
+        _app_exit_callback();
+    }
+
+    /// <summary>
+    /// The C runtime is torn down only if ih says it was started. The native startup state then
+    /// returns to uninitialized and the flags are cleared.
+    /// </summary>
+    [SecurityCritical]
+    internal static int DefaultDomainExitCallback(void* cookie)
+    {
+        _exit_callback();
+        ia = false;
+        if (ih)
+        {
+            _cexit();
+            __native_startup_state = __enative_startup_state.__uninitialized;
+            ih = false;
+        }
+        ic = false;
+        return 0;
+    }
+
+    [PrePrepareMethod]
+    [SecurityCritical]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void DomainUnload(object source, EventArgs arguments)
+    {
+        if (isInitialized != 0)
+        {
+            // The exchange lets only the first unload notification for this domain run the exit
+            // callbacks, even if the event is raised twice.
+            if (Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
+            {
+                // id counts the domains that have loaded the module. Only the one that brings it
+                // to zero runs mg.
+                bool lastDomain = Interlocked.Decrement(ref id) == 0;
+                RunAppExitCallback();
+                if (lastDomain)
+                {
+                    mg();
+                }
+            }
+        }
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void Cleanup(LanguageSupport* support, Exception innerException)
+    {
+        try
+        {
+            bool lastDomain = Interlocked.Decrement(ref id) == 0;
+            RunAppExitCallback();
+            if (lastDomain)
+            {
+                mg();
+            }
+        }
+        catch (Exception nestedException)
+        {
+            ThrowNestedModuleLoadException(innerException, nestedException);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(innerException, null);
+        }
+    }
+
+    [SecurityCritical]
+    internal static LanguageSupport* LanguageSupportInit(LanguageSupport* support)
+    {
+        GcRootCreate((bk*)support);
+        return support;
+    }
+
+    [SecurityCritical]
+    internal static void LanguageSupportDestroy(LanguageSupport* support)
+    {
+        GcRootFree((bk*)support);
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void Initialize(LanguageSupport* support)
+    {
+        // The counter is raised inside an empty try's finally block, which a thread abort cannot
+        // split. So counted is true exactly when id was incremented, and Cleanup undoes only an
+        // increment that happened.
+        bool counted = false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            // The root holds the message reported if loading fails. Each stage stores its own text
+            // before it runs.
+            GcRootSet((bk*)support, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref id);
+                counted = true;
+            }
+            md(support);
+        }
+        catch (Exception error)
+        {
+            if (counted)
+            {
+                Cleanup(support, error);
+            }
+            ThrowModuleLoadException(GcRootGet((bk*)support), error);
+        }
+        catch
+        {
+            if (counted)
+            {
+                Cleanup(support, null);
+            }
+            ThrowModuleLoadException(GcRootGet((bk*)support), null);
+        }
+    }
+
+    /// <summary>
+    /// Allocates a normal GCHandle with no target and stores it in the first 4 bytes. GcRootFree
+    /// must be called once to release it.
+    /// </summary>
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal static bk* GcRootCreate(bk* root)
+    {
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
+        *(int*)root = (int)handle.ToPointer();
+        return root;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void GcRootFree(bk* root)
+    {
+        IntPtr pointer = new IntPtr(*(int*)root);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Free();
+        *(int*)root = 0;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static bk* GcRootSet(bk* root, string value)
+    {
+        IntPtr pointer = new IntPtr(*(int*)root);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
+        return root;
+    }
+
+    [SecuritySafeCritical]
+    internal static string GcRootGet(bk* root)
+    {
+        IntPtr pointer = new IntPtr(*(int*)root);
+        GCHandle handle = (GCHandle)pointer;
+        return (string)handle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static ValueType GetDomainHandle()
+    {
+        if (domainHandleCookie != null)
+        {
+            IntPtr pointer = new IntPtr(domainHandleCookie);
+            return GCHandle.FromIntPtr(pointer);
+        }
+        return null;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void ResetDomainHandle(object value)
+    {
+        domainHandleCookie = (void*)0;
+        ms(value);
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool HasDomain()
+    {
+        return ((mt() == null) ? 0 : 1) != 0;
+    }
+
+    /// <summary>
+    /// The first reference, made while no domain handle exists, creates a fresh handle and restarts
+    /// the count from zero.
+    /// </summary>
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void AddDomainReference()
+    {
+        if (!HasDomain())
+        {
+            ResetDomainHandle(new object());
+            domainRefCount = 0;
+        }
+        domainRefCount++;
+    }
+
+    /// <summary>
+    /// Dropping to zero references hands off to mu. Calls must pair with AddDomainReference.
+    /// </summary>
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void ReleaseDomainReference()
+    {
+        domainRefCount--;
+        if (domainRefCount == 0)
+        {
+            mu();
+        }
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool AcquireDomain()
+    {
+        AddDomainReference();
+        return HasDomain();
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void ReleaseDomain()
+    {
+        ReleaseDomainReference();
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static int _initatexit_m()
+    {
+        bool expected = true;
+        var result = 0;
+        if (AcquireDomain() == expected)
+        {
+            // 128 bytes hold 32 four-byte function pointers, which matches the size of 32 set on
+            // the next lines. Begin equal to end marks an empty list. The table pointer is stored
+            // encoded and must be decoded before use.
+            IntPtr table = Marshal.AllocHGlobal(128);
+            im = (delegate*<void>*)EncodePointer(table.ToPointer());
+            io = im;
+            il = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static int _initatexit_app_domain()
+    {
+        bool expected = true;
+        if (AcquireDomain() == expected)
+        {
+            // Same layout as the process-wide list: 32 slots of 4 bytes, with begin equal to end
+            // while empty.
+            IntPtr table = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(table.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(ThisModule).Module.ModuleHandle;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
+    {
+        IntPtr pointer;
+        RuntimeMethodHandle method;
+        ModuleHandle module = GetThisModuleHandle();
+        method = module.ResolveMethodHandle((int)methodToken);
+        pointer = method.GetFunctionPointer();
+        return (delegate*<void*>)pointer.ToPointer();
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+
+using System.Runtime.InteropServices;
+
+
+
+
+namespace StreamCoder
+{
+    public class scd_interface : IDisposable
+    {
+
+        unsafe private wh_ctrl* ctrl;
+        unsafe private wh_streamcoder* scd;
+        unsafe private void free_native()
+        {
+            wh_streamcoder* wh_s_ptr = scd;
+
+            wh_ctrl* wh_ctrl_ptr = ctrl;
+            // Each block gets its native teardown call before delete; null pointers are skipped.
+            if (wh_ctrl_ptr != null)
+            {
+                Module1.kk(wh_ctrl_ptr);
+                Module1.delete(wh_ctrl_ptr);
+            }
+
+            if (wh_s_ptr != null)
+            {
+                Module1.kn(wh_s_ptr);
+                Module1.delete(wh_s_ptr);
+            }
+
+        }
+
+
+        unsafe public int add_data(int index, float data1, float data2)
+        {
+            return (Module1.kz(scd, index, data1, data2));
+        }
+
+        unsafe public int open_write()
+        {
+            return (Module1.ks(scd));
+        }
+        unsafe public int open_read()
+        {
+            return (Module1.kv(scd));
+        }
+
+        unsafe public int close_write()
+        {
+            return (Module1.kt(scd));
+        }
+
+        unsafe public int close_read()
+        {
+            return (Module1.kw(scd));
+        }
+
+        unsafe public float get_DT()
+        {
+            // Reads the time step at a fixed byte offset in the native control block; the offset
+            // must match that layout, and ctrl must still be allocated.
+            return *(float*)((byte*)ctrl + 1584);
+        }
+
+        unsafe public int get_NV()
+        {
+            return *(int*)((byte*)ctrl + 1564);
+        }
+
+        unsafe public int get_ND()
+        {
+            return *(int*)((byte*)ctrl + 1560);
+        }
+
+        unsafe public int get_NBHD()
+        {
+            return *(int*)((byte*)ctrl + 1544);
+        }
+
+
+
+
+
+        /// <summary>
+        /// Only disposing true frees native memory; false leaves both blocks allocated.
+        /// </summary>
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                this.free_native();
+            }
+        }
+
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+    }
+}
