@@ -47,6 +47,16 @@ internal unsafe struct _EXCEPTION_POINTERS
     public _CONTEXT* ContextRecord;
 }
 
+[StructLayout(LayoutKind.Sequential)]
+internal struct _CONTEXT
+{
+}
+
+internal enum __enative_startup_state
+{
+    __uninitialized
+}
+
 
 
 internal unsafe partial class Module1
@@ -104,6 +114,28 @@ internal unsafe partial class Module1
 
     [FixedAddressValueType]
     internal static int domainRefCount;
+
+    internal static bool ia;
+
+    internal static bool ib;
+
+    internal static bool ic;
+
+    internal static int id;
+
+    internal static bool ih;
+
+    internal static uint __native_dllmain_reason = UInt32.MaxValue;
+
+    internal static uint __native_vcclrit_reason = UInt32.MaxValue;
+
+    internal static __enative_startup_state __native_startup_state;
+
+    internal static delegate*<void>* im;
+
+    internal static delegate*<void>* io;
+
+    internal static uint il;
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -426,6 +458,11 @@ internal unsafe partial class Module1
     internal static void Coder2DDestroy(StreamCoder.wh_2D_coder* coder)
     {
         Module1.Coder2DClear(coder);
+    }
+
+    internal static void jj(StreamCoder.wh_2D_coder* coder)
+    {
+        *(int*)((nint)coder + 80) = 0;
     }
 
     /// <summary>
@@ -1128,6 +1165,108 @@ internal unsafe partial class Module1
             __exit_list_size_app_domain = 32u;
         }
         return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static void _exit_callback()
+    {
+        if (im != null)
+        {
+            Module1.RunExitList(ref im, ref io);
+            il = 0u;
+            Module1.ReleaseDomain();
+        }
+    }
+
+    internal static void _app_exit_callback()
+    {
+        if (__onexitbegin_app_domain != null)
+        {
+            Module1.RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+            __exit_list_size_app_domain = 0u;
+            Module1.ReleaseDomain();
+        }
+    }
+
+    /// <summary>
+    /// Calls the entries from the last back to the first, frees the table and nulls both ends,
+    /// which are stored encoded.
+    /// </summary>
+    internal static void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end)
+    {
+        delegate*<void>* first = (delegate*<void>*)Module1.DecodePointer(begin);
+        delegate*<void>* last = (delegate*<void>*)Module1.DecodePointer(end);
+        while (last > first)
+        {
+            last--;
+            if (*last != null)
+            {
+                (*last)();
+            }
+        }
+        Marshal.FreeHGlobal((IntPtr)first);
+        begin = null;
+        end = null;
+    }
+
+    /// <summary>
+    /// This C# module has no per-process or native initialisers to run.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ll()
+    {
+        return false;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool lm()
+    {
+        return false;
+    }
+
+    [SecurityCritical]
+    internal static void md(LanguageSupport* support)
+    {
+        if (AppDomain.CurrentDomain.IsDefaultAppDomain())
+        {
+            Module1.InitializeDefaultAppDomain(support);
+        }
+        Module1.InitializeUninitializer(support);
+        isInitialized = 1;
+    }
+
+    [SecurityCritical]
+    internal static void lp()
+    {
+        defaultDomainFlag = true;
+    }
+
+    [SecurityCritical]
+    internal static void mg()
+    {
+        Module1.DefaultDomainExitCallback(null);
+    }
+
+    [SecurityCritical]
+    internal static void ms(object value)
+    {
+        domainHandleCookie = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    [SecurityCritical]
+    internal static object mt()
+    {
+        return Module1.GetDomainHandle();
+    }
+
+    [SecurityCritical]
+    internal static void mu()
+    {
+        if (domainHandleCookie != null)
+        {
+            GCHandle.FromIntPtr(new IntPtr(domainHandleCookie)).Free();
+            domainHandleCookie = null;
+        }
     }
 
     [DebuggerStepThrough]

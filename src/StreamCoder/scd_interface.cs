@@ -20,13 +20,13 @@ namespace StreamCoder
             // Each block gets its native teardown call before delete; null pointers are skipped.
             if (wh_ctrl_ptr != null)
             {
-                Module1.kk(wh_ctrl_ptr);
+                Module1.CtrlRelease(wh_ctrl_ptr);
                 Module1.delete(wh_ctrl_ptr);
             }
 
             if (wh_s_ptr != null)
             {
-                Module1.kn(wh_s_ptr);
+                Module1.StreamCoderDestroy(wh_s_ptr);
                 Module1.delete(wh_s_ptr);
             }
 
