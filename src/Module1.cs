@@ -770,6 +770,167 @@ internal unsafe partial class Module1
         return (StreamCoder.r_block*)(*(int*)((nint)coder + 16));
     }
 
+    /// <summary>
+    /// The ctrl that the coder's block handler (offset 8) points to.
+    /// </summary>
+    internal static StreamCoder.wh_ctrl* StreamCoderGetCtrl(StreamCoder.wh_streamcoder* coder)
+    {
+        uint handler = (uint)(*(int*)((nint)coder + 8));
+        return (StreamCoder.wh_ctrl*)(uint)(*(int*)handler);
+    }
+
+    /// <summary>
+    /// Counts one record in ND (1560) and raises NV (1564) past its index.
+    /// </summary>
+    internal static void CtrlCountRecord(StreamCoder.wh_ctrl* ctrl, int index)
+    {
+        *(int*)((nint)ctrl + 1560) += 1;
+        if (index >= *(int*)((nint)ctrl + 1564))
+        {
+            *(int*)((nint)ctrl + 1564) = index + 1;
+        }
+    }
+
+    /// <summary>
+    /// Opens the ctrl's file name in the given mode at offset 40, zeroes ND, NV and NBHD and sets
+    /// up the first r_block with a buffer of one block's records. Returns -1, with nothing set up,
+    /// when the file can't be opened.
+    /// </summary>
+    internal static int StreamCoderOpenFile(StreamCoder.wh_streamcoder* coder, sbyte* mode)
+    {
+        StreamCoder.wh_ctrl* ctrl = Module1.StreamCoderGetCtrl(coder);
+        _iobuf* file = Module1.fopen((sbyte*)ctrl, mode);
+        if (file == null)
+        {
+            return -1;
+        }
+        *(int*)((nint)coder + 40) = (int)file;
+        *(int*)((nint)ctrl + 1560) = 0;
+        *(int*)((nint)ctrl + 1564) = 0;
+        *(int*)((nint)ctrl + 1544) = 0;
+        StreamCoder.r_block* block = Module1.RBlockInit((StreamCoder.r_block*)Module1.@new((uint)sizeof(StreamCoder.r_block)));
+        *(int*)((nint)block + 12) = (int)Module1.@new((uint)(*(int*)((nint)ctrl + 1580) * 12));
+        *(int*)((nint)coder + 16) = (int)block;
+        return 0;
+    }
+
+    /// <summary>
+    /// Writes the first r_block's records as one block (count, CRC-16, records), counts it in NBHD
+    /// and empties the r_block.
+    /// </summary>
+    internal static void StreamCoderWriteBlock(StreamCoder.wh_streamcoder* coder)
+    {
+        StreamCoder.r_block* block = Module1.StreamCoderGetRBlock(coder);
+        _iobuf* file = (_iobuf*)(uint)(*(int*)((nint)coder + 40));
+        void* records = (void*)(uint)(*(int*)((nint)block + 12));
+        int crc = Module1.Crc16(records, *(int*)block * 12, 0);
+        Module1.fwrite(block, 4u, 1u, file);
+        Module1.fwrite(&crc, 4u, 1u, file);
+        Module1.fwrite(records, 12u, (uint)(*(int*)block), file);
+        *(int*)((nint)Module1.StreamCoderGetCtrl(coder) + 1544) += 1;
+        *(int*)block = 0;
+    }
+
+    /// <summary>
+    /// Starts a stream file with the time step DT. Returns -1 when the file can't be opened.
+    /// </summary>
+    internal static int StreamCoderOpenWrite(StreamCoder.wh_streamcoder* coder)
+    {
+        sbyte* mode = stackalloc sbyte[] { (sbyte)'w', (sbyte)'b', 0 };
+        if (Module1.StreamCoderOpenFile(coder, mode) != 0)
+        {
+            return -1;
+        }
+        Module1.fwrite((void*)((nint)Module1.StreamCoderGetCtrl(coder) + 1584), 4u, 1u, (_iobuf*)(uint)(*(int*)((nint)coder + 40)));
+        *(sbyte*)((nint)coder + 36) = (sbyte)'w';
+        return 0;
+    }
+
+    /// <summary>
+    /// Returns -1 unless a stream is open for writing. A block is written each time the r_block
+    /// fills.
+    /// </summary>
+    internal static int StreamCoderAddData(StreamCoder.wh_streamcoder* coder, int index, float data1, float data2)
+    {
+        if (*(sbyte*)((nint)coder + 36) != 'w')
+        {
+            return -1;
+        }
+        StreamCoder.wh_ctrl* ctrl = Module1.StreamCoderGetCtrl(coder);
+        StreamCoder.r_block* block = Module1.StreamCoderGetRBlock(coder);
+        nint record = (nint)(uint)(*(int*)((nint)block + 12)) + *(int*)block * 12;
+        *(int*)record = index;
+        *(float*)(record + 4) = data1;
+        *(float*)(record + 8) = data2;
+        *(int*)block += 1;
+        Module1.CtrlCountRecord(ctrl, index);
+        if (*(int*)block == *(int*)((nint)ctrl + 1580))
+        {
+            Module1.StreamCoderWriteBlock(coder);
+        }
+        return 0;
+    }
+
+    internal static int StreamCoderCloseWrite(StreamCoder.wh_streamcoder* coder)
+    {
+        if (*(sbyte*)((nint)coder + 36) == 'w' && *(int*)Module1.StreamCoderGetRBlock(coder) != 0)
+        {
+            Module1.StreamCoderWriteBlock(coder);
+        }
+        Module1.StreamCoderCloseFile(coder);
+        Module1.StreamCoderClear(coder);
+        return 0;
+    }
+
+    /// <summary>
+    /// Reads DT and every block of a stream file, counting ND, NV and NBHD. Returns -1 when the
+    /// file can't be opened, and -2, with the file closed, when it has no DT or a block whose count
+    /// is outside 1 to 250, that ends short or whose CRC doesn't match.
+    /// </summary>
+    internal static int StreamCoderOpenRead(StreamCoder.wh_streamcoder* coder)
+    {
+        sbyte* mode = stackalloc sbyte[] { (sbyte)'r', (sbyte)'b', 0 };
+        if (Module1.StreamCoderOpenFile(coder, mode) != 0)
+        {
+            return -1;
+        }
+        StreamCoder.wh_ctrl* ctrl = Module1.StreamCoderGetCtrl(coder);
+        StreamCoder.r_block* block = Module1.StreamCoderGetRBlock(coder);
+        _iobuf* file = (_iobuf*)(uint)(*(int*)((nint)coder + 40));
+        sbyte* records = (sbyte*)(uint)(*(int*)((nint)block + 12));
+        int* header = stackalloc int[2];
+        if (Module1.fread((void*)((nint)ctrl + 1584), 4u, 1u, file) != 1u)
+        {
+            Module1.StreamCoderCloseRead(coder);
+            return -2;
+        }
+        uint read;
+        while ((read = Module1.fread(header, 4u, 2u, file)) != 0u)
+        {
+            int count = header[0];
+            if (read != 2u || count < 1 || count > *(int*)((nint)ctrl + 1580) || Module1.fread(records, 12u, (uint)count, file) != (uint)count || Module1.Crc16(records, count * 12, 0) != header[1])
+            {
+                Module1.StreamCoderCloseRead(coder);
+                return -2;
+            }
+            *(int*)block = count;
+            for (int i = 0; i < count; i++)
+            {
+                Module1.CtrlCountRecord(ctrl, *(int*)(records + i * 12));
+            }
+            *(int*)((nint)ctrl + 1544) += 1;
+        }
+        *(sbyte*)((nint)coder + 36) = (sbyte)'r';
+        return 0;
+    }
+
+    internal static int StreamCoderCloseRead(StreamCoder.wh_streamcoder* coder)
+    {
+        Module1.StreamCoderCloseFile(coder);
+        Module1.StreamCoderClear(coder);
+        return 0;
+    }
+
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {

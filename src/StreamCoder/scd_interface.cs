@@ -12,6 +12,26 @@ namespace StreamCoder
 
         unsafe private wh_ctrl* ctrl;
         unsafe private wh_streamcoder* scd;
+
+        unsafe public scd_interface(string file_name)
+        {
+            ctrl = Module1.CtrlInit((wh_ctrl*)Module1.@new((uint)sizeof(wh_ctrl)));
+            fixed (char* name = file_name)
+            {
+                // At most 254 bytes, so that the row keeps a zero byte that CtrlInit cleared.
+                Module1.wcstombs((sbyte*)ctrl, name, 254u);
+            }
+            wh_blockhandler* handler = Module1.BlockHandlerInit((wh_blockhandler*)Module1.@new((uint)sizeof(wh_blockhandler)));
+            Module1.BlockHandlerSetCtrl(handler, ctrl);
+            scd = Module1.StreamCoderInit((wh_streamcoder*)Module1.@new((uint)sizeof(wh_streamcoder)));
+            *(int*)((nint)scd + 8) = (int)handler;
+        }
+
+        unsafe public scd_interface(string file_name, float dt) : this(file_name)
+        {
+            *(float*)((byte*)ctrl + 1584) = dt;
+        }
+
         unsafe private void free_native()
         {
             wh_streamcoder* wh_s_ptr = scd;
@@ -35,26 +55,26 @@ namespace StreamCoder
 
         unsafe public int add_data(int index, float data1, float data2)
         {
-            return (Module1.kz(scd, index, data1, data2));
+            return (Module1.StreamCoderAddData(scd, index, data1, data2));
         }
 
         unsafe public int open_write()
         {
-            return (Module1.ks(scd));
+            return (Module1.StreamCoderOpenWrite(scd));
         }
         unsafe public int open_read()
         {
-            return (Module1.kv(scd));
+            return (Module1.StreamCoderOpenRead(scd));
         }
 
         unsafe public int close_write()
         {
-            return (Module1.kt(scd));
+            return (Module1.StreamCoderCloseWrite(scd));
         }
 
         unsafe public int close_read()
         {
-            return (Module1.kw(scd));
+            return (Module1.StreamCoderCloseRead(scd));
         }
 
         unsafe public float get_DT()
