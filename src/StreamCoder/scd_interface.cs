@@ -42,12 +42,14 @@ namespace StreamCoder
             {
                 Module1.CtrlRelease(wh_ctrl_ptr);
                 Module1.delete(wh_ctrl_ptr);
+                ctrl = null;
             }
 
             if (wh_s_ptr != null)
             {
                 Module1.StreamCoderDestroy(wh_s_ptr);
                 Module1.delete(wh_s_ptr);
+                scd = null;
             }
 
         }

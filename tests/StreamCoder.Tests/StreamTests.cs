@@ -37,6 +37,7 @@ public class StreamTests : IDisposable
             Assert.Equal(600, coder.get_ND());
             Assert.Equal(3, coder.get_NBHD());
             Assert.Equal(0, coder.close_read());
+            coder.Dispose(); // and again as the using block ends
         }
     }
 
