@@ -115,15 +115,15 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static int domainRefCount;
 
-    internal static bool ia;
+    internal static bool perProcessInitialized;
 
-    internal static bool ib;
+    internal static bool initializedFlag;
 
-    internal static bool ic;
+    internal static bool nativeInitialized;
 
-    internal static int id;
+    internal static int loadedDomainCount;
 
-    internal static bool ih;
+    internal static bool runtimeStarted;
 
     internal static uint __native_dllmain_reason = UInt32.MaxValue;
 
@@ -131,11 +131,11 @@ internal unsafe partial class Module1
 
     internal static __enative_startup_state __native_startup_state;
 
-    internal static delegate*<void>* im;
+    internal static delegate*<void>* __onexitbegin_m;
 
-    internal static delegate*<void>* io;
+    internal static delegate*<void>* __onexitend_m;
 
-    internal static uint il;
+    internal static uint __exit_list_size;
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -988,13 +988,13 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return ((ll() && !ia) || (lm() && !ic && __native_startup_state == 0));
+        return ((HasPerProcessInitializers() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == 0));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return ib;
+        return initializedFlag;
     }
 
     internal static void ResetInitialized()
@@ -1036,7 +1036,7 @@ internal unsafe partial class Module1
     internal static void InitializeDefaultAppDomain(LanguageSupport* support)
     {
         GcRootSet((bk*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        lp();
+        SetDefaultDomainFlag();
     }
 
     [SecurityCritical]
@@ -1054,21 +1054,21 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The C runtime is torn down only if ih says it was started. The native startup state then
-    /// returns to uninitialized and the flags are cleared.
+    /// The C runtime is torn down only if runtimeStarted says it was started. The native startup
+    /// state then returns to uninitialized and the flags are cleared.
     /// </summary>
     [SecurityCritical]
     internal static int DefaultDomainExitCallback(void* cookie)
     {
         _exit_callback();
-        ia = false;
-        if (ih)
+        perProcessInitialized = false;
+        if (runtimeStarted)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            ih = false;
+            runtimeStarted = false;
         }
-        ic = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -1083,13 +1083,13 @@ internal unsafe partial class Module1
             // callbacks, even if the event is raised twice.
             if (Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
             {
-                // id counts the domains that have loaded the module. Only the one that brings it
-                // to zero runs mg.
-                bool lastDomain = Interlocked.Decrement(ref id) == 0;
+                // loadedDomainCount counts the domains that have loaded the module. Only the one that
+                // brings it to zero runs RunDefaultDomainExitCallback.
+                bool lastDomain = Interlocked.Decrement(ref loadedDomainCount) == 0;
                 RunAppExitCallback();
                 if (lastDomain)
                 {
-                    mg();
+                    RunDefaultDomainExitCallback();
                 }
             }
         }
@@ -1102,11 +1102,11 @@ internal unsafe partial class Module1
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref id) == 0;
+            bool lastDomain = Interlocked.Decrement(ref loadedDomainCount) == 0;
             RunAppExitCallback();
             if (lastDomain)
             {
-                mg();
+                RunDefaultDomainExitCallback();
             }
         }
         catch (Exception nestedException)
@@ -1138,8 +1138,8 @@ internal unsafe partial class Module1
     internal static void Initialize(LanguageSupport* support)
     {
         // The counter is raised inside an empty try's finally block, which a thread abort cannot
-        // split. So counted is true exactly when id was incremented, and Cleanup undoes only an
-        // increment that happened.
+        // split. So counted is true exactly when loadedDomainCount was incremented, and Cleanup
+        // undoes only an increment that happened.
         bool counted = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -1153,10 +1153,10 @@ internal unsafe partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref id);
+                Interlocked.Increment(ref loadedDomainCount);
                 counted = true;
             }
-            md(support);
+            RunInitializers(support);
         }
         catch (Exception error)
         {
@@ -1234,7 +1234,7 @@ internal unsafe partial class Module1
     internal static void ResetDomainHandle(object value)
     {
         domainHandleCookie = (void*)0;
-        ms(value);
+        SetDomainHandle(value);
     }
 
     [SecuritySafeCritical]
@@ -1242,7 +1242,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasDomain()
     {
-        return ((mt() == null) ? 0 : 1) != 0;
+        return GetDomainHandle() != null;
     }
 
     /// <summary>
@@ -1262,7 +1262,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Dropping to zero references hands off to mu. Calls must pair with AddDomainReference.
+    /// Dropping to zero references hands off to FreeDomainHandle. Calls must pair with
+    /// AddDomainReference.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
@@ -1271,7 +1272,7 @@ internal unsafe partial class Module1
         domainRefCount--;
         if (domainRefCount == 0)
         {
-            mu();
+            FreeDomainHandle();
         }
     }
 
@@ -1303,9 +1304,9 @@ internal unsafe partial class Module1
             // the next lines. Begin equal to end marks an empty list. The table pointer is stored
             // encoded and must be decoded before use.
             IntPtr table = Marshal.AllocHGlobal(128);
-            im = (delegate*<void>*)EncodePointer(table.ToPointer());
-            io = im;
-            il = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(table.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;
@@ -1331,10 +1332,10 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void _exit_callback()
     {
-        if (im != null)
+        if (__onexitbegin_m != null)
         {
-            Module1.RunExitList(ref im, ref io);
-            il = 0u;
+            Module1.RunExitList(ref __onexitbegin_m, ref __onexitend_m);
+            __exit_list_size = 0u;
             Module1.ReleaseDomain();
         }
     }
@@ -1374,19 +1375,19 @@ internal unsafe partial class Module1
     /// This C# module has no per-process or native initialisers to run.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ll()
+    internal static bool HasPerProcessInitializers()
     {
         return false;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool lm()
+    internal static bool HasNativeInitializers()
     {
         return false;
     }
 
     [SecurityCritical]
-    internal static void md(LanguageSupport* support)
+    internal static void RunInitializers(LanguageSupport* support)
     {
         if (AppDomain.CurrentDomain.IsDefaultAppDomain())
         {
@@ -1397,31 +1398,25 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static void lp()
+    internal static void SetDefaultDomainFlag()
     {
         defaultDomainFlag = true;
     }
 
     [SecurityCritical]
-    internal static void mg()
+    internal static void RunDefaultDomainExitCallback()
     {
         Module1.DefaultDomainExitCallback(null);
     }
 
     [SecurityCritical]
-    internal static void ms(object value)
+    internal static void SetDomainHandle(object value)
     {
         domainHandleCookie = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [SecurityCritical]
-    internal static object mt()
-    {
-        return Module1.GetDomainHandle();
-    }
-
-    [SecurityCritical]
-    internal static void mu()
+    internal static void FreeDomainHandle()
     {
         if (domainHandleCookie != null)
         {
