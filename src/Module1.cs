@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.CompilerServices;
-using b;
+using CrtImplementationDetails;
 
 [StructLayout(LayoutKind.Sequential)]
 internal unsafe struct _GUID
@@ -1035,7 +1035,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static void InitializeDefaultAppDomain(LanguageSupport* support)
     {
-        GcRootSet((bk*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        GcRootSet((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         SetDefaultDomainFlag();
     }
 
@@ -1043,7 +1043,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void InitializeUninitializer(LanguageSupport* support)
     {
-        GcRootSet((bk*)support, "The C++ module failed to load during registration for the unload events.\n");
+        GcRootSet((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -1122,14 +1122,14 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static LanguageSupport* LanguageSupportInit(LanguageSupport* support)
     {
-        GcRootCreate((bk*)support);
+        GcRootCreate((gcroot*)support);
         return support;
     }
 
     [SecurityCritical]
     internal static void LanguageSupportDestroy(LanguageSupport* support)
     {
-        GcRootFree((bk*)support);
+        GcRootFree((gcroot*)support);
     }
 
     [SecurityCritical]
@@ -1146,7 +1146,7 @@ internal unsafe partial class Module1
         {
             // The root holds the message reported if loading fails. Each stage stores its own text
             // before it runs.
-            GcRootSet((bk*)support, "The C++ module failed to load.\n");
+            GcRootSet((gcroot*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1164,7 +1164,7 @@ internal unsafe partial class Module1
             {
                 Cleanup(support, error);
             }
-            ThrowModuleLoadException(GcRootGet((bk*)support), error);
+            ThrowModuleLoadException(GcRootGet((gcroot*)support), error);
         }
         catch
         {
@@ -1172,7 +1172,7 @@ internal unsafe partial class Module1
             {
                 Cleanup(support, null);
             }
-            ThrowModuleLoadException(GcRootGet((bk*)support), null);
+            ThrowModuleLoadException(GcRootGet((gcroot*)support), null);
         }
     }
 
@@ -1182,7 +1182,7 @@ internal unsafe partial class Module1
     /// </summary>
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static bk* GcRootCreate(bk* root)
+    internal static gcroot* GcRootCreate(gcroot* root)
     {
         IntPtr handle = (IntPtr)GCHandle.Alloc(null);
         *(int*)root = (int)handle.ToPointer();
@@ -1191,7 +1191,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void GcRootFree(bk* root)
+    internal static void GcRootFree(gcroot* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1201,7 +1201,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static bk* GcRootSet(bk* root, string value)
+    internal static gcroot* GcRootSet(gcroot* root, string value)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1210,7 +1210,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static string GcRootGet(bk* root)
+    internal static string GcRootGet(gcroot* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;

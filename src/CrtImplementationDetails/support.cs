@@ -2,18 +2,18 @@ using System;
 using System.Runtime.InteropServices;
 
 // The C++ runtime's module support types that Module1.cs uses.
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Four bytes that hold the GCHandle stored by Module1.GcRootCreate.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct bk
+    internal struct gcroot
     {
     }
 
     /// <summary>
-    /// Holds a bk at offset 0.
+    /// Holds a gcroot at offset 0.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
     internal struct LanguageSupport
