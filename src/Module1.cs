@@ -140,12 +140,12 @@ internal unsafe partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int fclose(_iobuf* p0);
+    internal static extern int fclose(_iobuf* stream);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern _iobuf* fopen(sbyte* p0, sbyte* p1);
+    internal static extern _iobuf* fopen(sbyte* fileName, sbyte* mode);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -155,7 +155,7 @@ internal unsafe partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint wcstombs(sbyte* p0, char* p1, uint p2);
+    internal static extern uint wcstombs(sbyte* target, char* source, uint count);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -185,12 +185,12 @@ internal unsafe partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void delete(void* p0);
+    internal static extern void delete(void* pointer);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void* @new(uint p0);
+    internal static extern void* @new(uint size);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -210,7 +210,7 @@ internal unsafe partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint fwrite(void* p0, uint p1, uint p2, _iobuf* p3);
+    internal static extern uint fwrite(void* buffer, uint size, uint count, _iobuf* stream);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -220,7 +220,7 @@ internal unsafe partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
+    internal static extern uint fread(void* buffer, uint size, uint count, _iobuf* stream);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
