@@ -282,19 +282,18 @@ internal unsafe partial class Module1
                 do
                 {
                     bit--;
-                    uint shifted = value;
-                    if ((ushort)(shifted & 32768) != 0)
+                    if ((value & 32768) != 0)
                     {
-                        value = (ushort)((shifted << 1) ^ 4129u);
+                        value = (ushort)((value << 1) ^ 4129);
                     }
                     else
                     {
-                        value = (ushort)((uint)value << 1);
+                        value = (ushort)(value << 1);
                     }
                 }
                 while (bit != 0);
                 crc = value;
-                current = (sbyte*)((nint)current + 1);
+                current++;
             }
             while (count != 0);
         }
@@ -336,7 +335,7 @@ internal unsafe partial class Module1
                 }
                 while (bit != 0);
                 crc = value;
-                current = (sbyte*)((nint)current + 1);
+                current++;
             }
             while (count != 0);
         }
@@ -931,7 +930,6 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {
         if (__native_dllmain_reason == UInt32.MaxValue)
@@ -972,8 +970,7 @@ internal unsafe partial class Module1
     [SecuritySafeCritical]
     internal static Guid ToGuid(_GUID* guid)
     {
-        var result = new Guid((uint)*(int*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
-        return result;
+        return new Guid(*(uint*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
     }
 
     [SecuritySafeCritical]
@@ -985,13 +982,11 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical]
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return ((HasPerProcessInitializers() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == 0));
+        return ((HasPerProcessInitializers() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized));
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
         return initializedFlag;
@@ -1233,13 +1228,12 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void ResetDomainHandle(object value)
     {
-        domainHandleCookie = (void*)0;
+        domainHandleCookie = null;
         SetDomainHandle(value);
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasDomain()
     {
         return GetDomainHandle() != null;
@@ -1278,7 +1272,6 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool AcquireDomain()
     {
         AddDomainReference();
@@ -1296,9 +1289,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static int _initatexit_m()
     {
-        bool expected = true;
         var result = 0;
-        if (AcquireDomain() == expected)
+        if (AcquireDomain())
         {
             // 128 bytes hold 32 four-byte function pointers, which matches the size of 32 set on
             // the next lines. Begin equal to end marks an empty list. The table pointer is stored
@@ -1316,8 +1308,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (AcquireDomain() == expected)
+        if (AcquireDomain())
         {
             // Same layout as the process-wide list: 32 slots of 4 bytes, with begin equal to end
             // while empty.
@@ -1374,13 +1365,11 @@ internal unsafe partial class Module1
     /// <summary>
     /// This C# module has no per-process or native initialisers to run.
     /// </summary>
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasPerProcessInitializers()
     {
         return false;
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasNativeInitializers()
     {
         return false;

@@ -1,7 +1,5 @@
 using System;
 
-using System.Runtime.InteropServices;
-
 
 
 
@@ -34,21 +32,18 @@ namespace StreamCoder
 
         unsafe private void free_native()
         {
-            wh_streamcoder* wh_s_ptr = scd;
-
-            wh_ctrl* wh_ctrl_ptr = ctrl;
             // Each block gets its native teardown call before delete; null pointers are skipped.
-            if (wh_ctrl_ptr != null)
+            if (ctrl != null)
             {
-                Module1.CtrlRelease(wh_ctrl_ptr);
-                Module1.delete(wh_ctrl_ptr);
+                Module1.CtrlRelease(ctrl);
+                Module1.delete(ctrl);
                 ctrl = null;
             }
 
-            if (wh_s_ptr != null)
+            if (scd != null)
             {
-                Module1.StreamCoderDestroy(wh_s_ptr);
-                Module1.delete(wh_s_ptr);
+                Module1.StreamCoderDestroy(scd);
+                Module1.delete(scd);
                 scd = null;
             }
 
@@ -57,26 +52,26 @@ namespace StreamCoder
 
         unsafe public int add_data(int index, float data1, float data2)
         {
-            return (Module1.StreamCoderAddData(scd, index, data1, data2));
+            return Module1.StreamCoderAddData(scd, index, data1, data2);
         }
 
         unsafe public int open_write()
         {
-            return (Module1.StreamCoderOpenWrite(scd));
+            return Module1.StreamCoderOpenWrite(scd);
         }
         unsafe public int open_read()
         {
-            return (Module1.StreamCoderOpenRead(scd));
+            return Module1.StreamCoderOpenRead(scd);
         }
 
         unsafe public int close_write()
         {
-            return (Module1.StreamCoderCloseWrite(scd));
+            return Module1.StreamCoderCloseWrite(scd);
         }
 
         unsafe public int close_read()
         {
-            return (Module1.StreamCoderCloseRead(scd));
+            return Module1.StreamCoderCloseRead(scd);
         }
 
         unsafe public float get_DT()
@@ -108,7 +103,7 @@ namespace StreamCoder
         /// <summary>
         /// Only disposing true frees native memory; false leaves both blocks allocated.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
